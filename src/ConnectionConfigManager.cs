@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using SqlSugar;
-using Volo.Abp.Caching;
 using Volo.Abp.Caching.Hybrid;
 using Volo.Abp.Collections;
 using Volo.Abp.DependencyInjection;

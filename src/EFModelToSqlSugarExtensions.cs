@@ -6,7 +6,6 @@ using SqlSugar;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using Volo.Abp.Domain.Entities;
-using Volo.Abp.Domain.Entities.Auditing;
 
 namespace Dalrafen.Abp.SqlSugarCore;
 

@@ -18,10 +18,9 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Volo.Abp.Caching;
+using DbType = SqlSugar.DbType;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
-using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
@@ -251,8 +250,9 @@ namespace Dalrafen.Abp.SqlSugarCore
         public virtual void Dispose()
         {
             // The ADO layer is disposed before the client itself.
-            SqlSugarClient.Ado.Dispose();
-            SqlSugarClient.Dispose();
+            // The container disposes services that were never initialized too.
+            SqlSugarClient?.Ado.Dispose();
+            SqlSugarClient?.Dispose();
         }
 
         public virtual Task SaveChangesAsync(CancellationToken cancellationToken = default)
