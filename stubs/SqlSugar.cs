@@ -199,9 +199,11 @@ public class AdoProvider : IDisposable
 
     public Task BeginTranAsync() => BeginTranAsync(IsolationLevel.ReadCommitted);
 
+    /// <summary>As with a connection, a second transaction can't begin while one is open.</summary>
     public Task BeginTranAsync(IsolationLevel isolationLevel)
     {
-        lock (_database) _begin ??= _database.Copy();
+        if (_begin != null) throw new InvalidOperationException("A transaction is already open on this connection.");
+        lock (_database) _begin = _database.Copy();
         return Task.CompletedTask;
     }
 
@@ -435,28 +437,31 @@ public class SqlSugarClient : ISqlSugarClient, ITenant
         lock (Database) return Table(info).Rows.Any(r => KeyEquals(r[key.DbColumnName], value));
     }
 
-    /// <summary>Adds the rows at once, or none of them when a key is taken; identities are written back.</summary>
+    /// <summary>
+    /// Adds the rows one by one, as separate statements: a taken key throws, and the rows before it stay
+    /// unless a transaction is rolled back. Identities are written back into the entities.
+    /// </summary>
     internal int Insert<T>(IEnumerable<T> entities) where T : class, new()
     {
         var info = GetEntityInfo(typeof(T));
         var key = Mapped(info).FirstOrDefault(c => c.IsPrimarykey);
         var identity = Mapped(info).FirstOrDefault(c => c.IsIdentity);
+        var count = 0;
         lock (Database)
         {
             var table = Table(info);
-            var rows = new List<Dictionary<string, object?>>();
             foreach (var entity in entities)
             {
                 if (identity != null) SetValue(entity, identity, Convert.ChangeType(++table.Identity, identity.UnderType));
                 var row = ToRow(info, entity);
                 StampTime(info, row, c => c.InsertServerTime);
-                if (key != null && table.Rows.Concat(rows).Any(r => KeyEquals(r[key.DbColumnName], row[key.DbColumnName])))
+                if (key != null && table.Rows.Any(r => KeyEquals(r[key.DbColumnName], row[key.DbColumnName])))
                     throw new InvalidOperationException($"Duplicate primary key '{row[key.DbColumnName]}' in table '{info.DbTableName}'.");
-                rows.Add(row);
+                table.Rows.Add(row);
+                count++;
             }
-            table.Rows.AddRange(rows);
-            return rows.Count;
         }
+        return count;
     }
 
     /// <summary>
