@@ -121,7 +121,7 @@ public class JobTests
         Assert.Equal("Ubik", Assert.Single(await books.GetPagedListAsync(1, 1, "price desc")).Title);
         Assert.True(await books.AnyAsync(x => x.Price > 25));
         Assert.True(await books.AllAsync(x => x.Price > 5));
-        Assert.False(await books.AllAsync(x => x.Price > 15, x => x.Price > 5));
+        Assert.True(await books.AllAsync(x => x.Price > 15, x => x.Price > 25));
         Assert.Equal((3L, 2L), (await books.GetCountAsync(), await books.LongCountAsync(x => x.Price >= 20)));
         Assert.Equal(new[] { 60, 20, 30, 10 }, new[]
         {
@@ -178,9 +178,9 @@ public class JobTests
         var byPrice = new Dictionary<Expression<Func<Book, object>>, bool> { [x => x.Price] = true };
         async Task<string> Titles(ISugarQueryable<Book> query) => string.Concat((await query.ToListAsync()).Select(b => b.Title));
         Assert.Equal("CB", await Titles(client.Queryable<Book>().OrderByIF(byPrice).TakeIF(true, 2)));
-        Assert.Equal("BA", await Titles(client.Queryable<Book>().OrderByIF(() => true, byPrice).SkipIF(() => true, 1)));
-        Assert.Equal("ABC", await Titles(client.Queryable<Book>().OrderByIF(false, byPrice).TakeIF(() => false, 1).SkipIF(true, 0)));
-        Assert.Equal("C", await Titles(client.Queryable<Book>().OrderByIF(new Dictionary<string, bool> { ["Price"] = true }).TakeIF(true, 1)));
+        Assert.Equal("BA", await Titles(client.Queryable<Book>().OrderByIF(() => true, byPrice).SkipIF(() => true, 1).TakeIF(true, 0)));
+        Assert.Equal("ABC", await Titles(client.Queryable<Book>().OrderByIF(false, byPrice).TakeIF(false, 1).TakeIF(() => false, 1).SkipIF(false, 1).SkipIF(() => false, 1)));
+        Assert.Equal("B", await Titles(client.Queryable<Book>().OrderByIF(new Dictionary<string, bool> { ["Price"] = true }).SkipIF(true, 1).TakeIF(() => true, 1)));
     }
 
     [Fact]
@@ -220,6 +220,7 @@ public class JobTests
         (ConnectionConfig, Microsoft.EntityFrameworkCore.Metadata.IMutableModel) Build() => (new ConnectionConfig { ConfigId = ++runs }, new ModelBuilder().Model);
         Assert.Same(manager.GetOrAdd(key, Build).connectionConfig, manager.GetOrAdd(key, Build).connectionConfig);
         Assert.True(manager.Remove(key, out _));
+        Assert.False(await TestHost.CachedAsync(host, key));
         manager.GetOrAdd(key, Build);
         Assert.Equal(2, runs);
     }

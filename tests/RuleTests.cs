@@ -216,6 +216,7 @@ public class RuleTests
         await manager.GetOrAddAsync(key, Build);
         await manager.GetOrAddAsync(key, Build);
         Assert.True(await manager.RemoveAsync(key));
+        Assert.False(await TestHost.CachedAsync(host, key));
         await manager.GetOrAddAsync(key, Build);
         Assert.Equal(2, runs);
         var keys = new[]

@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Volo.Abp;
 using Volo.Abp.Auditing;
+using Volo.Abp.Caching.Hybrid;
 using Volo.Abp.Data;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Modularity;
@@ -65,6 +66,18 @@ public sealed class TestHost : IDisposable
         Assert.True(await database.BackupDataBaseAsync(directory, name));
         using var json = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(directory, name)));
         return json.RootElement.GetProperty("Tables").GetProperty(table).GetProperty("Rows").Deserialize<List<Dictionary<string, JsonElement>>>()!;
+    }
+
+    /// <summary>Whether the hybrid cache still holds the entry of a ConnectionConfigManager key.</summary>
+    public static async Task<bool> CachedAsync(TestHost host, string key)
+    {
+        var cached = true;
+        await host.Get<IHybridCache<ConnectionConfigCache>>().GetOrCreateAsync(key, () =>
+        {
+            cached = false;
+            return Task.FromResult(new ConnectionConfigCache());
+        });
+        return cached;
     }
 
     public void Dispose() => _application.Dispose();
