@@ -383,6 +383,8 @@ public class SqlSugarClient : ISqlSugarClient, ITenant
         foreach (var column in Mapped(info))
         {
             var value = column.PropertyInfo.GetValue(entity);
+            if (value == null && !column.IsNullable)
+                throw new InvalidOperationException($"Column '{column.DbColumnName}' of table '{info.DbTableName}' can't be null.");
             row[column.DbColumnName] = column.IsJson && value != null ? Serializer.SerializeObject(value) : value is byte[] bytes ? bytes.ToArray() : value;
         }
         return row;

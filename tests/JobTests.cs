@@ -50,6 +50,7 @@ public class JobTests
         var first = await host.DatabaseAsync(host.DefaultConnectionString, Map);
         var second = await host.DatabaseAsync(host.DefaultConnectionString, Map);
         Assert.Equal(1, runs);
+        Assert.Equal((2, second), (host.Get<RecordingLifecycle>().Runs, host.Get<RecordingLifecycle>().Last));
         await second.GetDbRepository<Book, Guid>().InsertAsync(new Book("Dune"), None);
         Assert.Single(await TestHost.RowsAsync(first, "Books"));
     }
@@ -144,12 +145,17 @@ public class JobTests
         Assert.NotEqual(stamp, dune.ConcurrencyStamp);
         Assert.True(await books.UpdateAsync(x => new Book { Price = x.Price + 10 }, x => x.Id == dune.Id));
         Assert.Equal(12, (await books.GetByIdAsync(dune.Id)).Price);
+        dune.Title = "Dune II";
+        Assert.True(await books.InsertOrUpdateAsync(dune));
+        Assert.Equal("Dune II", (await books.GetByIdAsync(dune.Id)).Title);
         Assert.True(await books.InsertOrUpdateAsync(new Book("Emma")));
+        Assert.True(await database.GetDbRepository<Note, Guid>().InsertAsync(new Note { Text = null }, None));
         Assert.Equal(2, await books.BulkInsertAsync(new[] { new Book("Ubik"), new Book("Solaris") }));
         var counters = database.GetDbRepository<Counter, int>();
         Assert.Equal(1, await counters.InsertReturnIdentityAsync(new Counter()));
         Assert.Equal(2L, await counters.InsertReturnBigIdentityAsync(new Counter()));
         Assert.Equal(3, (await counters.InsertReturnEntityAsync(new Counter())).Id);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => counters.InsertAsync(new Counter { Name = null! }, None));
         Assert.Equal(4L, await books.GetCountAsync());
     }
 

@@ -151,7 +151,7 @@ public class MappingTests
             e.HasKey(x => x.Id);
             e.Property(x => x.Id).ValueGeneratedOnAdd();
             e.Property(x => x.Code).HasColumnName("code").HasMaxLength(12);
-            e.Property(x => x.Body).HasMaxLength(-1);
+            e.Property(x => x.Body).HasMaxLength(-1).IsRequired();
             e.Property(x => x.Amount).HasPrecision(18, 2);
             e.Property(x => x.Rate).HasPrecision(9);
             e.Property(x => x.Ratio).Metadata.SetScale(4);
@@ -165,8 +165,8 @@ public class MappingTests
         var id = Column<Item>(model, "Id");
         Assert.Equal((true, true, false), (id.IsPrimarykey, id.IsIdentity, id.InsertServerTime));
         var code = Column<Item>(model, "Code");
-        Assert.Equal(("code", 12), (code.DbColumnName, code.Length));
-        Assert.Equal("varcharmax,longtext,text,clob", Column<Item>(model, "Body").DataType);
+        Assert.Equal(("code", 12, true), (code.DbColumnName, code.Length, code.IsNullable));
+        Assert.Equal(("varcharmax,longtext,text,clob", false), (Column<Item>(model, "Body").DataType, Column<Item>(model, "Body").IsNullable));
         Assert.Equal((18, 2), (Column<Item>(model, "Amount").Length, Column<Item>(model, "Amount").DecimalDigits));
         Assert.Equal((9, 0), (Column<Item>(model, "Rate").Length, Column<Item>(model, "Rate").DecimalDigits));
         Assert.Equal((20, 4), (Column<Item>(model, "Ratio").Length, Column<Item>(model, "Ratio").DecimalDigits));

@@ -18,6 +18,24 @@ namespace Dalrafen.Abp.SqlSugarCore.Tests;
 [DependsOn(typeof(AbpSqlSugarCoreModule))]
 public class TestModule : AbpModule
 {
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        context.Services.AddSingleton<RecordingLifecycle>();
+        context.Services.AddSingleton<IDbContextApplicationLifecycles>(sp => sp.GetRequiredService<RecordingLifecycle>());
+    }
+}
+
+/// <summary>A lifecycle of the application's own, which each Initialize runs after the default one.</summary>
+public class RecordingLifecycle : IDbContextApplicationLifecycles
+{
+    public int Runs { get; private set; }
+    public IDatabaseServices? Last { get; private set; }
+
+    public void Initialized(IDatabaseServices databaseServices)
+    {
+        Runs++;
+        Last = databaseServices;
+    }
 }
 
 /// <summary>An ABP application that loads the module, with settings given through configuration.</summary>
@@ -109,6 +127,7 @@ public class Note : Entity<Guid>, IHasDeletionTime
 
     public bool IsDeleted { get; set; }
     public DateTime? DeletionTime { get; set; }
+    public string? Text { get; set; }
 }
 
 public class Memo : Entity<Guid>, IDeletionAuditedObject
