@@ -35,7 +35,7 @@ namespace Volo.Abp.Domain
         {
             Configure<AbpDefaultTenantStoreOptions>(context.Services.GetConfiguration());
             context.Services.AddHybridCache();
-            context.Services.AddSingleton(typeof(IHybridCache<>), typeof(HybridCache<>));
+            context.Services.AddSingleton(typeof(IHybridCache<>), typeof(AbpHybridCache<>));
         }
     }
 }
@@ -204,11 +204,11 @@ namespace Volo.Abp.Caching.Hybrid
     }
 
     /// <summary>Hands on to Microsoft's <see cref="HybridCache"/>; keeps no cache of its own.</summary>
-    public class HybridCache<TCacheItem> : IHybridCache<TCacheItem>
+    public class AbpHybridCache<TCacheItem> : IHybridCache<TCacheItem>
     {
-        private readonly Microsoft.Extensions.Caching.Hybrid.HybridCache _cache;
+        private readonly HybridCache _cache;
 
-        public HybridCache(Microsoft.Extensions.Caching.Hybrid.HybridCache cache)
+        public AbpHybridCache(HybridCache cache)
         {
             _cache = cache;
         }

@@ -303,7 +303,7 @@ public class SqlSugarClient : ISqlSugarClient, ITenant
         CodeFirst = new CodeFirstProvider(this);
     }
 
-    public ConnectionConfig CurrentConnectionConfig { get; }
+    internal ConnectionConfig CurrentConnectionConfig { get; }
     public MappingTableList MappingTables { get; } = new();
     public QueryFilterProvider QueryFilter { get; } = new();
     public AdoProvider Ado { get; }
