@@ -377,18 +377,16 @@ public class SqlSugarClient : ISqlSugarClient, ITenant
     private ISerializeService Serializer => CurrentConnectionConfig.ConfigureExternalServices?.SerializeService
         ?? throw new InvalidOperationException("No SerializeService for a JSON column.");
 
-    private Dictionary<string, object?> ToRow(EntityInfo info, object entity)
+    /// <summary>The stored form of a value: JSON text in a JSON column, a copy of bytes; null only where the column allows it.</summary>
+    private object? Stored(EntityInfo info, EntityColumnInfo column, object? value)
     {
-        var row = new Dictionary<string, object?>();
-        foreach (var column in Mapped(info))
-        {
-            var value = column.PropertyInfo.GetValue(entity);
-            if (value == null && !column.IsNullable)
-                throw new InvalidOperationException($"Column '{column.DbColumnName}' of table '{info.DbTableName}' can't be null.");
-            row[column.DbColumnName] = column.IsJson && value != null ? Serializer.SerializeObject(value) : value is byte[] bytes ? bytes.ToArray() : value;
-        }
-        return row;
+        if (value == null && !column.IsNullable)
+            throw new InvalidOperationException($"Column '{column.DbColumnName}' of table '{info.DbTableName}' can't be null.");
+        return column.IsJson && value != null ? Serializer.SerializeObject(value) : value is byte[] bytes ? bytes.ToArray() : value;
     }
+
+    private Dictionary<string, object?> ToRow(EntityInfo info, object entity)
+        => Mapped(info).ToDictionary(c => c.DbColumnName, c => Stored(info, c, c.PropertyInfo.GetValue(entity)));
 
     private T ToEntity<T>(EntityInfo info, Dictionary<string, object?> row) where T : class, new()
     {
@@ -523,11 +521,7 @@ public class SqlSugarClient : ISqlSugarClient, ITenant
             {
                 var entity = ToEntity<T>(info, row);
                 if (!where(entity)) continue;
-                foreach (var (column, value) in columns)
-                {
-                    var v = value(entity);
-                    row[column.DbColumnName] = column.IsJson && v != null ? Serializer.SerializeObject(v) : v;
-                }
+                foreach (var (column, value) in columns) row[column.DbColumnName] = Stored(info, column, value(entity));
                 StampTime(info, row, c => c.UpdateServerTime);
                 count++;
             }
