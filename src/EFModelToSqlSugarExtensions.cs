@@ -226,8 +226,11 @@ public static class EFModelToSqlSugarExtensions
                     }
                     else
                     {
-                        // OneToOne
-                        columnInfo.Navigat = new Navigate(NavigateType.OneToOne, string.Join(",", propNavigation.ForeignKey.Properties.Select(a => a.Name)), string.Join(",", propNavigation.ForeignKey.PrincipalKey.Properties.Select(a => a.Name)));
+                        // OneToOne: this entity's field first, so on the principal side its key
+                        // comes before the dependent's foreign key.
+                        columnInfo.Navigat = propNavigation.IsOnDependent
+                            ? new Navigate(NavigateType.OneToOne, string.Join(",", propNavigation.ForeignKey.Properties.Select(a => a.Name)), string.Join(",", propNavigation.ForeignKey.PrincipalKey.Properties.Select(a => a.Name)))
+                            : new Navigate(NavigateType.OneToOne, string.Join(",", propNavigation.ForeignKey.PrincipalKey.Properties.Select(a => a.Name)), string.Join(",", propNavigation.ForeignKey.Properties.Select(a => a.Name)));
                     }
                 }
                 else
@@ -427,7 +430,7 @@ public static class EFModelToSqlSugarExtensions
     private static void UpdateIsIdentity(this EntityColumnInfo columnInfo, IMutableProperty propEf)
     {
         // Only int or long keys generated on add become SqlSugar identity columns; other generated
-        // values map to server-time flags below.
+        // date and time values map to server-time flags below.
         var sugarIsIdentity = (propEf.ValueGenerated == ValueGenerated.OnAdd)
              && propEf.IsKey() && (propEf.ClrType == typeof(int) || propEf.ClrType == typeof(long));
         if (sugarIsIdentity)
@@ -439,7 +442,14 @@ public static class EFModelToSqlSugarExtensions
 
         // Clearing IsIdentity here resets any identity flag left by an earlier matching EF entity.
         columnInfo.IsIdentity = sugarIsIdentity;
-        if (propEf.ValueGenerated == ValueGenerated.OnAdd)
+        // Defaults, row versions and other keys keep their own values rather than the server time.
+        var clrType = Nullable.GetUnderlyingType(propEf.ClrType) ?? propEf.ClrType;
+        if (clrType != typeof(DateTime) && clrType != typeof(DateTimeOffset))
+        {
+            columnInfo.UpdateServerTime = false;
+            columnInfo.InsertServerTime = false;
+        }
+        else if (propEf.ValueGenerated == ValueGenerated.OnAdd)
         {
             columnInfo.InsertServerTime = true;
             columnInfo.UpdateServerTime = false;

@@ -69,6 +69,15 @@ namespace Volo.Abp.Domain.Entities
     {
         string ConcurrencyStamp { get; set; }
     }
+
+    /// <summary>Thrown where an entity that must exist has no row.</summary>
+    public class EntityNotFoundException : AbpException
+    {
+        public EntityNotFoundException(Type entityType, object? id)
+            : base($"There is no {entityType.FullName} with id {id}.")
+        {
+        }
+    }
 }
 
 namespace Volo.Abp.Data

@@ -409,12 +409,14 @@ public class SqlSugarClient : ISqlSugarClient, ITenant
         if (property.SetMethod != null) property.SetValue(entity, value);
     }
 
+    /// <summary>The database's current time in each flagged column; a column of another type refuses it, as a typed database does.</summary>
     private static void StampTime(EntityInfo info, Dictionary<string, object?> row, Func<EntityColumnInfo, bool> when)
     {
         foreach (var column in Mapped(info).Where(when))
         {
             if (column.UnderType == typeof(DateTime)) row[column.DbColumnName] = DateTime.Now;
             else if (column.UnderType == typeof(DateTimeOffset)) row[column.DbColumnName] = DateTimeOffset.Now;
+            else throw new InvalidOperationException($"Column '{column.DbColumnName}' of table '{info.DbTableName}' can't hold the current time.");
         }
     }
 

@@ -1,11 +1,13 @@
 using System.Linq.Expressions;
 using Dalrafen.Abp.ORMCore;
 using Dalrafen.Abp.ORMCore.Data;
+using Dalrafen.Abp.ORMCore.DbRepositories;
 using Dalrafen.Abp.SqlSugarCore.ConnectionStringChecker;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using SqlSugar;
 using Volo.Abp.Data;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.MultiTenancy.ConfigurationStore;
 
 namespace Dalrafen.Abp.SqlSugarCore.Tests;
@@ -115,6 +117,8 @@ public class JobTests
         var dune = new Book("Dune", 30);
         await books.InsertListAsync(new[] { dune, new Book("Emma", 10), new Book("Ubik", 20) });
         Assert.Equal("Dune", (await books.FindAsync(dune.Id)).Title);
+        await Assert.ThrowsAsync<EntityNotFoundException>(() => books.GetAsync(Guid.NewGuid()));
+        await Assert.ThrowsAsync<EntityNotFoundException>(() => ((IDbRepository<Book>)books).GetByIdAsync(Guid.NewGuid()));
         Assert.Equal("Emma", (await books.GetAsync(x => x.Price == 10, None)).Title);
         Assert.Equal(new[] { "Ubik", "Emma" }, (await books.GetSkipListAsync(0, 2, "Title", true)).Select(b => b.Title));
         var page = await books.GetPageListAsync(x => x.Price > 5, 2, 2, x => x.Title);

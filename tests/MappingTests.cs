@@ -158,7 +158,7 @@ public class MappingTests
             e.Property(x => x.Created).ValueGeneratedOnAdd().HasDefaultValueSql("now()");
             e.Property(x => x.Changed).ValueGeneratedOnUpdate();
             e.Property(x => x.Touched).ValueGeneratedOnAddOrUpdate();
-            e.Property(x => x.Level).HasDefaultValue(5);
+            e.Property(x => x.Level).HasDefaultValue(5).ValueGeneratedOnAdd();
             e.Property(x => x.Tone).HasDefaultValue(Tone.High);
             e.Property(x => x.Stamp).IsConcurrencyToken().HasDefaultValue("x");
         }));
@@ -174,7 +174,8 @@ public class MappingTests
         Assert.Equal((false, true, false, "now()"), (created.IsIdentity, created.InsertServerTime, created.UpdateServerTime, created.DefaultValue));
         Assert.Equal((false, true), (Column<Item>(model, "Changed").InsertServerTime, Column<Item>(model, "Changed").UpdateServerTime));
         Assert.Equal((true, true), (Column<Item>(model, "Touched").InsertServerTime, Column<Item>(model, "Touched").UpdateServerTime));
-        Assert.Equal(("5", "2"), (Column<Item>(model, "Level").DefaultValue, Column<Item>(model, "Tone").DefaultValue));
+        var level = Column<Item>(model, "Level");
+        Assert.Equal(("5", "2", false, false), (level.DefaultValue, Column<Item>(model, "Tone").DefaultValue, level.InsertServerTime, level.UpdateServerTime));
         var stamp = Column<Item>(model, "Stamp");
         Assert.Equal((true, null), (stamp.IsEnableUpdateVersionValidation, stamp.DefaultValue));
         var extra = Column<Item>(model, "ExtraProperties");
@@ -220,7 +221,7 @@ public class MappingTests
         Assert.Equal((NavigateType.OneToMany, "OrderId", "Id"), Navigation<Order>("Lines"));
         Assert.Equal((NavigateType.OneToMany, "LooseOrderId", "Id"), Navigation<Order>("Loose"));
         Assert.Equal((NavigateType.ManyToOne, "OrderId", "Id"), Navigation<Line>("Order"));
-        Assert.Equal((NavigateType.OneToOne, "OrderId", "Id"), Navigation<Order>("Invoice"));
+        Assert.Equal((NavigateType.OneToOne, "Id", "OrderId"), Navigation<Order>("Invoice"));
         Assert.Equal((NavigateType.OneToOne, "OrderId", "Id"), Navigation<Invoice>("Order"));
         Assert.Equal((NavigateType.OneToOne, "CustomerId", "Id"), Navigation<Order>("Customer"));
     }

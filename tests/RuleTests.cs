@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using SqlSugar;
 using Volo.Abp.Data;
+using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.MultiTenancy.ConfigurationStore;
 
@@ -141,6 +142,17 @@ public class RuleTests
         var twin = new Book("Twin");
         Assert.Equal((false, 0, 0), await books.BulkInsertOrUpdateAsync(new[] { new Book("Solaris"), twin, twin }));
         Assert.Equal(3, await books.CountAsync());
+        using var failing = new FailingCommit(host.Get<IAbpLazyServiceProvider>(), host.Get<SqlSugarDbContextDefaultApplicationLifecycles>());
+        failing.Initialize(typeof(TestDbContext), TestHost.NewSqlite(), TestDbContext.Map);
+        await failing.CreateDatabaseAsync();
+        Assert.Equal((false, 0, 0), await failing.GetDbRepository<Book, Guid>().BulkInsertOrUpdateAsync(new[] { new Book("Dune") }));
+        Assert.Empty(await TestHost.RowsAsync(failing, "Books"));
+    }
+
+    /// <summary>Database services whose commit fails, as when the connection drops at commit.</summary>
+    private class FailingCommit(IAbpLazyServiceProvider services, SqlSugarDbContextDefaultApplicationLifecycles lifecycles) : SqlSugarDbServices(services, lifecycles)
+    {
+        public override Task CommitAsync(CancellationToken cancellationToken = default) => throw new InvalidOperationException("The connection dropped.");
     }
 
     [Fact]

@@ -171,7 +171,11 @@ public class TestDbContext : DbContext
             b.Property(x => x.Title).HasColumnName("title_text");
             b.Property(x => x.ConcurrencyStamp).IsConcurrencyToken();
         });
-        builder.Entity<Note>().ToTable("Notes");
+        builder.Entity<Note>(b =>
+        {
+            b.ToTable("Notes");
+            b.Property(x => x.Id).ValueGeneratedOnAdd();
+        });
         builder.Entity<Memo>().ToTable("Memos");
         builder.Entity<Counter>(b =>
         {

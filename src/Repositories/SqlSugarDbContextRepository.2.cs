@@ -601,7 +601,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     public virtual async Task<TEntity> GetByIdAsync(object id, CancellationToken cancellationToken = default)
     {
         var result = await GetDbSimpleClient().GetByIdAsync(id, cancellationToken);
-        return result!;
+        return result ?? throw new EntityNotFoundException(typeof(TEntity), id);
     }
     #endregion
 
@@ -1095,10 +1095,11 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         catch
         {
             await uow.RollbackAsync(cancellationToken);
+            insertCount = updateCount = 0;
         }
         // Success is reported only when neither count is negative and inserted plus updated equals
-        // the number of input items. If an exception occurs before a count is assigned, that count
-        // stays 0, so the flag comes out false for any non-empty input. entitys is enumerated
+        // the number of input items. After an exception the rollback keeps nothing and both counts
+        // are 0, so the flag comes out false for any non-empty input. entitys is enumerated
         // again here, so a lazy sequence must give the same items each time.
         return (insertCount > -1 && updateCount > -1 && (insertCount + updateCount == entitys.Count()), insertCount, updateCount);
     }

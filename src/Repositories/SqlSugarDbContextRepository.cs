@@ -146,7 +146,7 @@ namespace Dalrafen.Abp.SqlSugarCore.Repositories
 
         public virtual async Task<TEntity> GetByIdAsync(TKey id, CancellationToken cancellationToken = default)
         {
-            return await GetDbSimpleClient().GetByIdAsync(id, cancellationToken);
+            return await GetDbSimpleClient().GetByIdAsync(id, cancellationToken) ?? throw new EntityNotFoundException(typeof(TEntity), id);
         }
         #endregion
     }
