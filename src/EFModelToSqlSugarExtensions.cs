@@ -228,9 +228,11 @@ public static class EFModelToSqlSugarExtensions
                     {
                         // OneToOne: this entity's field first, so on the principal side its key
                         // comes before the dependent's foreign key.
+                        var foreignKey = string.Join(",", propNavigation.ForeignKey.Properties.Select(a => a.Name));
+                        var principalKey = string.Join(",", propNavigation.ForeignKey.PrincipalKey.Properties.Select(a => a.Name));
                         columnInfo.Navigat = propNavigation.IsOnDependent
-                            ? new Navigate(NavigateType.OneToOne, string.Join(",", propNavigation.ForeignKey.Properties.Select(a => a.Name)), string.Join(",", propNavigation.ForeignKey.PrincipalKey.Properties.Select(a => a.Name)))
-                            : new Navigate(NavigateType.OneToOne, string.Join(",", propNavigation.ForeignKey.PrincipalKey.Properties.Select(a => a.Name)), string.Join(",", propNavigation.ForeignKey.Properties.Select(a => a.Name)));
+                            ? new Navigate(NavigateType.OneToOne, foreignKey, principalKey)
+                            : new Navigate(NavigateType.OneToOne, principalKey, foreignKey);
                     }
                 }
                 else
