@@ -46,23 +46,23 @@ public static class EFModelToSqlSugarExtensions
             // No break follows, so every matching EF entity is applied in model order and the last
             // match sets the table name and adds its indexes.
             entity.DbTableName = tableName;
-            foreach (var indexes in entityEf.GetIndexes())
+            foreach (var index in entityEf.GetIndexes())
             {
-                if (!indexes.Properties.Any()) continue;
-                var indexName = DbContextHelper.GetIndexName(tableName, indexes);
+                if (!index.Properties.Any()) continue;
+                var indexName = DbContextHelper.GetIndexName(tableName, index);
                 entity.Indexs ??= new List<SugarIndexAttribute>();
                 // Descending flags are used only when there is at least one flag per indexed
                 // column; otherwise every column is ascending, keeping the order array aligned
                 // with the column array.
-                if (indexes.IsDescending != null && indexes.IsDescending.Any() && indexes.IsDescending.Count >= indexes.Properties.Count)
+                if (index.IsDescending != null && index.IsDescending.Any() && index.IsDescending.Count >= index.Properties.Count)
                 {
                     // Flag false maps to Asc and true to Desc; e.g. columns (A, B) with flags
                     // [false, true] give A Asc, B Desc.
-                    entity.Indexs.Add(new SugarIndexAttribute(indexName, indexes.Properties.Select(x => x.Name).ToArray(), indexes.IsDescending.Select(x => x == false ? OrderByType.Asc : OrderByType.Desc).ToArray(), indexes.IsUnique));
+                    entity.Indexs.Add(new SugarIndexAttribute(indexName, index.Properties.Select(x => x.Name).ToArray(), index.IsDescending.Select(x => x == false ? OrderByType.Asc : OrderByType.Desc).ToArray(), index.IsUnique));
                 }
                 else
                 {
-                    entity.Indexs.Add(new SugarIndexAttribute(indexName, indexes.Properties.Select(x => x.Name).ToArray(), indexes.Properties.Select(x => OrderByType.Asc).ToArray(), indexes.IsUnique));
+                    entity.Indexs.Add(new SugarIndexAttribute(indexName, index.Properties.Select(x => x.Name).ToArray(), index.Properties.Select(x => OrderByType.Asc).ToArray(), index.IsUnique));
 
 
                 }
@@ -108,8 +108,8 @@ public static class EFModelToSqlSugarExtensions
             // Navigations are mapped before the ignored-member check, so an ignored navigation
             // still carries its relationship info.
             columnInfo.UpdateNavigations(propertyInfo, entityEf);
-            var ifStrings = entityEf.GetIgnoredMembers();
-            if (ifStrings.Contains(propertyInfo.Name))
+            var ignoredMembers = entityEf.GetIgnoredMembers();
+            if (ignoredMembers.Contains(propertyInfo.Name))
             {
                 columnInfo.IsIgnore = true;
                 continue;
@@ -251,9 +251,8 @@ public static class EFModelToSqlSugarExtensions
     }
     private static void UpdateIsPrimarykey(this EntityColumnInfo columnInfo, PropertyInfo propertyInfo)
     {
-        // Despite its name, the helper walks base classes, so this is true only for types deriving
-        // from Entity<TKey>.
-        if (propertyInfo.ReflectedType.IsImplementsGenericInterface(typeof(Entity<>)))
+        // The helper walks base classes, so this is true only for types deriving from Entity<TKey>.
+        if (propertyInfo.ReflectedType.IsSubclassOfGenericType(typeof(Entity<>)))
         {
             if (propertyInfo.Name == "Id")
             {
@@ -266,7 +265,7 @@ public static class EFModelToSqlSugarExtensions
     /// Recurses up the base-class chain; interfaces are never checked, and a type whose base is
     /// object returns false.
     /// </summary>
-    static bool IsImplementsGenericInterface(this Type type, Type genericBaseDefinition)
+    static bool IsSubclassOfGenericType(this Type type, Type genericBaseDefinition)
     {
         if (type.BaseType == null)
             return false;
@@ -276,7 +275,7 @@ public static class EFModelToSqlSugarExtensions
             if (definition == genericBaseDefinition)
                 return true;
         }
-        return type.BaseType.IsImplementsGenericInterface(genericBaseDefinition);
+        return type.BaseType.IsSubclassOfGenericType(genericBaseDefinition);
     }
 
     private static void UpdatePrecisionAndScale(this EntityColumnInfo columnInfo, IMutableProperty propEf)
@@ -364,8 +363,8 @@ public static class EFModelToSqlSugarExtensions
         }
         else if (propEf.ClrType.IsEnum())
         {
-            string valueObj = propEf.GetDefaultValueSql() ?? propEf.GetDefaultValue()?.ToString();
-            if (valueObj != null)
+            string defaultValueText = propEf.GetDefaultValueSql() ?? propEf.GetDefaultValue()?.ToString();
+            if (defaultValueText != null)
             {
                 // A value that does not parse as this enum leaves DefaultValue unchanged, since
                 // the exception is swallowed.
@@ -376,32 +375,32 @@ public static class EFModelToSqlSugarExtensions
                     {
                         // Stores the numeric value so the default fits an integer column; e.g. a
                         // member with value 2 gives "2".
-                        columnInfo.DefaultValue = ((int)Enum.Parse(propEf.ClrType, valueObj, true)).ToString();
+                        columnInfo.DefaultValue = ((int)Enum.Parse(propEf.ClrType, defaultValueText, true)).ToString();
                     }
                     else if (enumUnderType == typeof(long))
                     {
-                        columnInfo.DefaultValue = ((long)Enum.Parse(propEf.ClrType, valueObj, true)).ToString();
+                        columnInfo.DefaultValue = ((long)Enum.Parse(propEf.ClrType, defaultValueText, true)).ToString();
                     }
                     else if (enumUnderType == typeof(short))
                     {
-                        columnInfo.DefaultValue = ((short)Enum.Parse(propEf.ClrType, valueObj, true)).ToString();
+                        columnInfo.DefaultValue = ((short)Enum.Parse(propEf.ClrType, defaultValueText, true)).ToString();
                     }
                     else if (enumUnderType == typeof(UInt32))
                     {
-                        columnInfo.DefaultValue = ((UInt32)Enum.Parse(propEf.ClrType, valueObj, true)).ToString();
+                        columnInfo.DefaultValue = ((UInt32)Enum.Parse(propEf.ClrType, defaultValueText, true)).ToString();
                     }
                     else if (enumUnderType == typeof(UInt64))
                     {
-                        columnInfo.DefaultValue = ((UInt64)Enum.Parse(propEf.ClrType, valueObj, true)).ToString();
+                        columnInfo.DefaultValue = ((UInt64)Enum.Parse(propEf.ClrType, defaultValueText, true)).ToString();
                     }
                     else if (enumUnderType == typeof(UInt16))
                     {
-                        columnInfo.DefaultValue = ((UInt16)Enum.Parse(propEf.ClrType, valueObj, true)).ToString();
+                        columnInfo.DefaultValue = ((UInt16)Enum.Parse(propEf.ClrType, defaultValueText, true)).ToString();
                     }
                     else
                     {
                         // Byte and sbyte based enums keep the raw default text.
-                        columnInfo.DefaultValue = valueObj;
+                        columnInfo.DefaultValue = defaultValueText;
                     }
                 }
                 catch

@@ -9,7 +9,7 @@ namespace Dalrafen.Abp.SqlSugarCore
         /// </summary>
         protected virtual void ConfigureDbAop(ISqlSugarClient sqlSugarClient)
         {
-            defaultDbContextApplicationLifecycle.Initialized(this);
+            DefaultDbContextApplicationLifecycle.Initialized(this);
             foreach (var lifecycle in DbContextApplicationLifecycles)
             {
                 lifecycle.Initialized(this);

@@ -75,13 +75,13 @@ namespace Dalrafen.Abp.SqlSugarCore
         private IEnumerable<IDbContextApplicationLifecycles> DbContextApplicationLifecycles =>
             LazyServiceProvider.LazyGetRequiredService<IEnumerable<IDbContextApplicationLifecycles>>();
 
-        private SqlSugarDbContextDefaultApplicationLifecycles defaultDbContextApplicationLifecycle { get; }
+        private SqlSugarDbContextDefaultApplicationLifecycles DefaultDbContextApplicationLifecycle { get; }
 
 
         public SqlSugarDbServices(IAbpLazyServiceProvider lazyServiceProvider, SqlSugarDbContextDefaultApplicationLifecycles sqlSugarDbContextDefaultApplicationLifecycles)
         {
             LazyServiceProvider = lazyServiceProvider;
-            defaultDbContextApplicationLifecycle = sqlSugarDbContextDefaultApplicationLifecycles;
+            DefaultDbContextApplicationLifecycle = sqlSugarDbContextDefaultApplicationLifecycles;
         }
 
         private ConnectionConfigManager ConnectionConfigManager => LazyServiceProvider.GetRequiredService<ConnectionConfigManager>();

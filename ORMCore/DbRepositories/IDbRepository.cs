@@ -100,11 +100,11 @@ public interface IDbRepository<TEntity> : IDisposable where TEntity : class, IEn
 
     Task<bool> AllAsync(Expression<Func<TEntity, bool>> withExpression, Expression<Func<TEntity, bool>> whereExpression, CancellationToken cancellationToken = default);
 
-    Task<int> BulkInsertAsync(IEnumerable<TEntity> entitys, CancellationToken cancellationToken = default);
+    Task<int> BulkInsertAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default);
 
-    Task<int> BulkUpdateAsync(IEnumerable<TEntity> entitys, CancellationToken cancellationToken = default);
+    Task<int> BulkUpdateAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default);
 
-    Task<(bool, int, int)> BulkInsertOrUpdateAsync(IEnumerable<TEntity> entitys, CancellationToken cancellationToken = default);
+    Task<(bool, int, int)> BulkInsertOrUpdateAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default);
 
     Task<List<TEntity>> GetPagedListAsync(int skipCount, int maxResultCount, string sorting, bool includeDetails = false, CancellationToken cancellationToken = default);
 

@@ -22,7 +22,7 @@ namespace Dalrafen.Abp.SqlSugarCore.Repositories
     {
         public SqlSugarDbContextRepository(ISqlSugarDbServices sugarDbContext) : base(sugarDbContext) { }
 
-        #region More deigns of client
+        #region More designs of client
 
         public virtual async Task DeleteAsync(TKey id, bool autoSave = false, CancellationToken cancellationToken = default)
         {

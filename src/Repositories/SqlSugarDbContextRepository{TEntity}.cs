@@ -718,12 +718,12 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             {
                 // The user id is read once and shared by every item, while Clock.Now is evaluated
                 // per item. Timestamps in one batch may therefore differ slightly.
-                var customerUserServiceAccount = CurrentUserService?.Id;
+                var userServiceId = CurrentUserService?.Id;
                 foreach (var item in deleteObjs)
                 {
                     ObjectHelper.TrySetProperty(item.As<ISoftDelete>(), x => x.IsDeleted, () => true);
                     ObjectHelper.TrySetProperty(item.As<IDeletionAuditedObject>(), x => x.DeletionTime, () => DbContext.Clock.Now);
-                    ObjectHelper.TrySetProperty(item.As<IDeletionAuditedObject>(), x => x.DeleterId, () => customerUserServiceAccount);
+                    ObjectHelper.TrySetProperty(item.As<IDeletionAuditedObject>(), x => x.DeleterId, () => userServiceId);
                 }
             }
             else if (typeof(IHasDeletionTime).IsAssignableFrom(typeof(TEntity)))
@@ -828,18 +828,18 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     {
         if (typeof(ISoftDelete).IsAssignableFrom(typeof(TEntity)))
         {
-            var sugarEntity = GetDbSimpleClient();
+            var sClient = GetDbSimpleClient();
             // Rows are loaded by primary key. Ids with no row are ignored, and if none match at
             // all the method returns false without writing.
-            var entitys = await sugarEntity.AsQueryable().In(ids).ToListAsync();
-            if (entitys == null || !entitys.Any())
+            var entities = await sClient.AsQueryable().In(ids).ToListAsync();
+            if (entities == null || !entities.Any())
             {
                 return false;
             }
             if (typeof(IDeletionAuditedObject).IsAssignableFrom(typeof(TEntity)))
             {
                 var userServiceId = CurrentUserService?.Id;
-                entitys.ForEach(entity =>
+                entities.ForEach(entity =>
                 {
                     ObjectHelper.TrySetProperty(entity.As<ISoftDelete>(), x => x.IsDeleted, () => true);
                     ObjectHelper.TrySetProperty(entity.As<IDeletionAuditedObject>(), x => x.DeletionTime, () => DbContext.Clock.Now);
@@ -848,7 +848,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             }
             else if (typeof(IHasDeletionTime).IsAssignableFrom(typeof(TEntity)))
             {
-                entitys.ForEach(entity =>
+                entities.ForEach(entity =>
                 {
                     ObjectHelper.TrySetProperty(entity.As<ISoftDelete>(), x => x.IsDeleted, () => true);
                     ObjectHelper.TrySetProperty(entity.As<IHasDeletionTime>(), x => x.DeletionTime, () => DbContext.Clock.Now);
@@ -856,14 +856,14 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             }
             else
             {
-                entitys.ForEach(entity =>
+                entities.ForEach(entity =>
                 {
                     ObjectHelper.TrySetProperty(entity.As<ISoftDelete>(), x => x.IsDeleted, () => true);
                 });
             }
             // The marked rows are saved with UpdateListAsync, so no concurrency-stamp check is
             // made.
-            return await UpdateListAsync(entitys, cancellationToken);
+            return await UpdateListAsync(entities, cancellationToken);
         }
         else
         {
@@ -1030,14 +1030,14 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     /// <summary>
     /// BulkInsertAsync
     /// </summary>
-    /// <param name="entitys"></param>
+    /// <param name="entities"></param>
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
-    public virtual async Task<int> BulkInsertAsync(IEnumerable<TEntity> entitys, CancellationToken cancellationToken = default)
+    public virtual async Task<int> BulkInsertAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
     {
         return await GetDbSimpleClient()
             .AsSugarClient()
-            .Insertable(entitys.ToList())
+            .Insertable(entities.ToList())
             .PageSize(1000)//分页大小
             .ExecuteCommandAsync();
     }
@@ -1045,14 +1045,14 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     /// <summary>
     /// BulkUpdateAsync
     /// </summary>
-    /// <param name="entitys"></param>
+    /// <param name="entities"></param>
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
-    public virtual async Task<int> BulkUpdateAsync(IEnumerable<TEntity> entitys, CancellationToken cancellationToken = default)
+    public virtual async Task<int> BulkUpdateAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
     {
         return await GetDbSimpleClient()
             .AsSugarClient()
-            .Updateable(entitys.ToList())
+            .Updateable(entities.ToList())
             .PageSize(1000)//分页大小
             .ExecuteCommandAsync();
     }
@@ -1060,10 +1060,10 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     /// <summary>
     /// BulkInsertOrUpdateAsync
     /// </summary>
-    /// <param name="entitys"></param>
+    /// <param name="entities"></param>
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
-    public virtual async Task<(bool, int, int)> BulkInsertOrUpdateAsync(IEnumerable<TEntity> entitys, CancellationToken cancellationToken = default)
+    public virtual async Task<(bool, int, int)> BulkInsertOrUpdateAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
     {
         int insertCount = 0, updateCount = 0;
         var uow = DbContext;
@@ -1074,15 +1074,15 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         {
             // Storageable splits the list: items with no matching database row go to the insert
             // set, and items with a matching row go to the update set.
-            var x = GetDbSimpleClient()
+            var storage = GetDbSimpleClient()
                 .AsSugarClient()
-                .Storageable(entitys.ToList())
+                .Storageable(entities.ToList())
                 .SplitInsert(it => !it.Any())
                 .SplitUpdate(it => it.Any())
                 .ToStorage();
             // The inserts run first and the updates second, both inside the open transaction.
-            insertCount = await x.AsInsertable.ExecuteCommandAsync();
-            updateCount = await x.AsUpdateable.ExecuteCommandAsync();
+            insertCount = await storage.AsInsertable.ExecuteCommandAsync();
+            updateCount = await storage.AsUpdateable.ExecuteCommandAsync();
             if (insertCount > -1 && updateCount > -1)
             {
                 await uow.CommitAsync(cancellationToken);
@@ -1099,9 +1099,9 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         }
         // Success is reported only when neither count is negative and inserted plus updated equals
         // the number of input items. After an exception the rollback keeps nothing and both counts
-        // are 0, so the flag comes out false for any non-empty input. entitys is enumerated
+        // are 0, so the flag comes out false for any non-empty input. entities is enumerated
         // again here, so a lazy sequence must give the same items each time.
-        return (insertCount > -1 && updateCount > -1 && (insertCount + updateCount == entitys.Count()), insertCount, updateCount);
+        return (insertCount > -1 && updateCount > -1 && (insertCount + updateCount == entities.Count()), insertCount, updateCount);
     }
     #endregion
 
