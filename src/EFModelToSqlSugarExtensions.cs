@@ -284,18 +284,18 @@ public static class EFModelToSqlSugarExtensions
         var scale = propEf.GetScale();
         // Precision and scale both set: Length takes precision, DecimalDigits takes scale; e.g.
         // (18, 2) gives Length 18, DecimalDigits 2.
-        if (precision != null && scale != null && precision.HasValue && scale.HasValue)
+        if (precision.HasValue && scale.HasValue)
         {
             columnInfo.Length = precision.Value;
             columnInfo.DecimalDigits = scale.Value;
             return;
         }
-        if (precision != null && precision.HasValue)
+        if (precision.HasValue)
         {
             columnInfo.Length = precision.Value;
             return;
         }
-        if (scale != null && scale.HasValue)
+        if (scale.HasValue)
         {
             // Scale without precision uses a Length of 20; e.g. scale 4 gives Length 20,
             // DecimalDigits 4.
@@ -323,7 +323,7 @@ public static class EFModelToSqlSugarExtensions
         if (propEf != null)
         {
             var length = propEf.GetMaxLength();
-            if (length != null && length.HasValue)
+            if (length.HasValue)
             {
                 // A max length of -1 or less means unbounded text instead of a fixed length.
                 if (length <= -1)
@@ -353,7 +353,7 @@ public static class EFModelToSqlSugarExtensions
         }
         if (propEf.ClrType == typeof(string) || propEf.ClrType == typeof(DateTime) || propEf.ClrType == typeof(decimal) || propEf.ClrType == typeof(float) || propEf.ClrType == typeof(double)
         || propEf.ClrType == typeof(Int16) || propEf.ClrType == typeof(UInt16) || propEf.ClrType == typeof(Int32) || propEf.ClrType == typeof(UInt32)
-        || propEf.ClrType == typeof(Int64) || propEf.ClrType == typeof(UInt64) || propEf.ClrType == typeof(short) || propEf.ClrType == typeof(int) || propEf.ClrType == typeof(long)
+        || propEf.ClrType == typeof(Int64) || propEf.ClrType == typeof(UInt64)
         || propEf.ClrType == typeof(DateTimeOffset) || propEf.ClrType == typeof(DateOnly))
         {
 
@@ -418,7 +418,7 @@ public static class EFModelToSqlSugarExtensions
                 // clears a value already present.
                 if (propEf.ClrType == typeof(string) || propEf.ClrType == typeof(DateTime?) || propEf.ClrType == typeof(decimal?) || propEf.ClrType == typeof(float?) || propEf.ClrType == typeof(double?)
                        || propEf.ClrType == typeof(Int16?) || propEf.ClrType == typeof(UInt16?) || propEf.ClrType == typeof(Int32?) || propEf.ClrType == typeof(UInt32?)
-                       || propEf.ClrType == typeof(Int64?) || propEf.ClrType == typeof(UInt64?) || propEf.ClrType == typeof(short?) || propEf.ClrType == typeof(int?) || propEf.ClrType == typeof(long?)
+                       || propEf.ClrType == typeof(Int64?) || propEf.ClrType == typeof(UInt64?)
                        || propEf.ClrType == typeof(DateTimeOffset?) || propEf.ClrType == typeof(DateOnly?))
                 {
                     columnInfo.DefaultValue = value;

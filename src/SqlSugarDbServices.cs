@@ -184,11 +184,10 @@ namespace Dalrafen.Abp.SqlSugarCore
         {
             try
             {
-                var backupDirectory = $@"{saveFilePath}";
                 // A null name makes the target the directory itself.
-                var fullFilePath = Path.Combine(backupDirectory, name ?? "");
+                var fullFilePath = Path.Combine(saveFilePath, name ?? "");
 
-                Directory.CreateDirectory(backupDirectory);
+                Directory.CreateDirectory(saveFilePath);
                 // Backs up the database of the current connection. Any exception, including a
                 // directory that can't be created, yields false.
                 return SqlSugarClient.DbMaintenance.BackupDataBase(SqlSugarClient.Ado.Connection.Database, fullFilePath);
@@ -206,7 +205,7 @@ namespace Dalrafen.Abp.SqlSugarCore
                 // With null, SqlSugar takes the database name from the connection string. Tables
                 // are created only when creation reports success.
                 bool result = SqlSugarClient.DbMaintenance.CreateDatabase(null);
-                if (result == true)
+                if (result)
                 {
                     SqlSugarClient.CodeFirst.InitTables(EntityTypes?.ToArray());
                 }

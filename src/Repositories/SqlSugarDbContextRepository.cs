@@ -51,13 +51,13 @@ namespace Dalrafen.Abp.SqlSugarCore.Repositories
                     // deleter.
                     if (typeof(IDeletionAuditedObject).IsAssignableFrom(typeof(TEntity)))
                     {
-                        ObjectHelper.TrySetProperty((IDeletionAuditedObject)entity, x => x.DeletionTime, () => ((IDatabaseServices)DbContext).Clock.Now);
+                        ObjectHelper.TrySetProperty((IDeletionAuditedObject)entity, x => x.DeletionTime, () => DbContext.Clock.Now);
                         ObjectHelper.TrySetProperty((IDeletionAuditedObject)entity, x => x.DeleterId, () => CurrentUserService?.Id);
                     }
                     else
                     if (typeof(IHasDeletionTime).IsAssignableFrom(typeof(TEntity)))
                     {
-                        ObjectHelper.TrySetProperty((IHasDeletionTime)entity, x => x.DeletionTime, () => ((IDatabaseServices)DbContext).Clock.Now);
+                        ObjectHelper.TrySetProperty((IHasDeletionTime)entity, x => x.DeletionTime, () => DbContext.Clock.Now);
                     }
                     // The result reports whether the update succeeded, not whether a row was
                     // removed.
@@ -88,7 +88,7 @@ namespace Dalrafen.Abp.SqlSugarCore.Repositories
                     entities.ForEach(entity =>
                     {
                         ObjectHelper.TrySetProperty((ISoftDelete)entity, x => x.IsDeleted, () => true);
-                        ObjectHelper.TrySetProperty((IDeletionAuditedObject)entity, x => x.DeletionTime, () => ((IDatabaseServices)DbContext).Clock.Now);
+                        ObjectHelper.TrySetProperty((IDeletionAuditedObject)entity, x => x.DeletionTime, () => DbContext.Clock.Now);
                         ObjectHelper.TrySetProperty((IDeletionAuditedObject)entity, x => x.DeleterId, () => userServiceId);
                     });
                 }
@@ -97,7 +97,7 @@ namespace Dalrafen.Abp.SqlSugarCore.Repositories
                     entities.ForEach(entity =>
                     {
                         ObjectHelper.TrySetProperty((ISoftDelete)entity, x => x.IsDeleted, () => true);
-                        ObjectHelper.TrySetProperty((IHasDeletionTime)entity, x => x.DeletionTime, () => ((IDatabaseServices)DbContext).Clock.Now);
+                        ObjectHelper.TrySetProperty((IHasDeletionTime)entity, x => x.DeletionTime, () => DbContext.Clock.Now);
                     });
                 }
                 else

@@ -230,7 +230,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         var result = await GetDbSimpleClient().GetPageListAsync(whereExpression, pageInfo, cancellationToken);
         // PageModel.TotalCount is filled in by the library during the call, so it has to be read
         // after the await.
-        return new PageListModel<TEntity>((long)pageInfo.TotalCount, result, pageIndex, pageSize);
+        return new PageListModel<TEntity>(pageInfo.TotalCount, result, pageIndex, pageSize);
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         };
         var result = await GetDbSimpleClient()
             .GetPageListAsync(whereExpression, pageInfo, orderByExpression, orderByDesc ? OrderByType.Desc : OrderByType.Asc, cancellationToken);
-        return new PageListModel<TEntity>((long)pageInfo.TotalCount, result, pageIndex, pageSize);
+        return new PageListModel<TEntity>(pageInfo.TotalCount, result, pageIndex, pageSize);
     }
 
     /// <summary>
@@ -285,7 +285,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             .Where(whereExpression)
             .OrderByIF(orderByExpressionDictionary)
             .ToPageListAsync(pageIndex, pageSize, count, cancellationToken);
-        return new PageListModel<TEntity>((long)count, result, pageIndex, pageSize);
+        return new PageListModel<TEntity>(count, result, pageIndex, pageSize);
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             .Where(whereExpression)
             .OrderByPropertyNameIF(!string.IsNullOrWhiteSpace(sortColumn), sortColumn, orderByDesc ? OrderByType.Desc : OrderByType.Asc)
             .ToPageListAsync(pageIndex, pageSize, count, cancellationToken);
-        return new PageListModel<TEntity>((long)count, result, pageIndex, pageSize);
+        return new PageListModel<TEntity>(count, result, pageIndex, pageSize);
     }
 
     /// <summary>
@@ -337,7 +337,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             .Where(whereExpression)
             .OrderByIF(orderBySortDictionary)
             .ToPageListAsync(pageIndex, pageSize, count, cancellationToken);
-        return new PageListModel<TEntity>((long)count, result, pageIndex, pageSize);
+        return new PageListModel<TEntity>(count, result, pageIndex, pageSize);
     }
 
     /// <summary>
@@ -868,7 +868,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         else
         {
             // The ids are copied to an array for the library's primary-key delete.
-            return await GetDbSimpleClient().DeleteByIdsAsync(ids.Select(x=>x).ToArray(),cancellationToken);
+            return await GetDbSimpleClient().DeleteByIdsAsync(ids.ToArray(),cancellationToken);
         }
     }
 
@@ -926,7 +926,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     /// <returns></returns>
     public virtual async Task<bool> DeleteRealByIdsAsync(IEnumerable<object> ids, CancellationToken cancellationToken = default)
     {
-        return await GetDbSimpleClient().DeleteByIdsAsync(ids.Select(x=>x).ToArray(), cancellationToken);
+        return await GetDbSimpleClient().DeleteByIdsAsync(ids.ToArray(), cancellationToken);
     }
     #endregion
 
@@ -974,7 +974,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         // New<TEntity>(true) builds an always-true predicate, so this checks whether the table has
         // any row.
         var result = await GetDbSimpleClient().IsAnyAsync(PredicateBuilder.New<TEntity>(true), cancellationToken);
-        return result!;
+        return result;
     }
 
     /// <summary>
@@ -988,7 +988,7 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
         CancellationToken cancellationToken = default)
     {
         var result = await GetDbSimpleClient().IsAnyAsync(whereExpression, cancellationToken);
-        return result!;
+        return result;
     }
 
     /// <summary>
@@ -1066,10 +1066,9 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
     public virtual async Task<(bool, int, int)> BulkInsertOrUpdateAsync(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
     {
         int insertCount = 0, updateCount = 0;
-        var uow = DbContext;
         // Inserts and updates run inside one transaction on DbContext, so both are committed
         // together or rolled back together.
-        await uow.BeginAsync(cancellationToken);
+        await DbContext.BeginAsync(cancellationToken);
         try
         {
             // Storageable splits the list: items with no matching database row go to the insert
@@ -1085,16 +1084,16 @@ public class SqlSugarDbContextRepository<TEntity> : IDbRepository<TEntity>, IDis
             updateCount = await storage.AsUpdateable.ExecuteCommandAsync();
             if (insertCount > -1 && updateCount > -1)
             {
-                await uow.CommitAsync(cancellationToken);
+                await DbContext.CommitAsync(cancellationToken);
             }
             else
             {
-                await uow.RollbackAsync(cancellationToken);
+                await DbContext.RollbackAsync(cancellationToken);
             }
         }
         catch
         {
-            await uow.RollbackAsync(cancellationToken);
+            await DbContext.RollbackAsync(cancellationToken);
             insertCount = updateCount = 0;
         }
         // Success is reported only when neither count is negative and inserted plus updated equals
